@@ -382,7 +382,7 @@ namespace ElvaVex
         // =================================================================
         private static Dictionary<string, object> PostAuth(string grant, object cuerpo)
         {
-            HttpWebRequest req = Nueva("POST", "https://backend.example/auth/v1/token?" + grant);
+            HttpWebRequest req = Nueva("POST", Config.Panel + "/auth/v1/token?" + grant);
             Escribir(req, cuerpo);
             return Json.Deserialize<Dictionary<string, object>>(Leer(req));
         }
@@ -391,7 +391,7 @@ namespace ElvaVex
         {
             if (DateTime.Now >= _expira && !Renovar())
                 throw new Exception(T.L("La sesion vencio. Cierra y vuelve a abrir RMTCTRL.", "Session expired. Close and reopen RMTCTRL."));
-            HttpWebRequest req = Nueva(metodo, "https://backend.example" + ruta);
+            HttpWebRequest req = Nueva(metodo, Config.Panel + ruta);
             req.Headers["Authorization"] = "Bearer " + _token;
             if (prefer != null) req.Headers["Prefer"] = prefer;
             if (cuerpo != null) Escribir(req, cuerpo);
