@@ -5,7 +5,7 @@ namespace ElvaVex
 {
     // =====================================
     // Program
-    // El arranque: ajustes, la sesion anterior, la entrada si hace falta y la ventana principal.
+    // El arranque (los ajustes se leen al primer uso de Config): la sesion anterior, la entrada si hace falta y la ventana principal.
     // =====================================
     internal static class Program
     {
@@ -14,7 +14,6 @@ namespace ElvaVex
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Config.Leer();
             Api.CargarSesion();
             if (!Api.HaySesion)
                 using (var entrar = new VentanaEntrar())

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -19,6 +21,30 @@ namespace ElvaVex
             Config.Panel = Panel;
             Api.Entrar(correo, clave);
             Api.CargarContexto();
+        }
+
+        // Un campo privado de una ventana, y un metodo privado llamado como lo llama ella misma.
+        public static T Campo<T>(object o, string nombre)
+        {
+            return (T)o.GetType().GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        public static object Llamar(object o, string metodo, params object[] args)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+                foreach (MethodInfo m in t.GetMethods(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public))
+                    if (m.Name == metodo && m.GetParameters().Length == args.Length) return m.Invoke(o, args);
+            throw new MissingMethodException(metodo);
+        }
+
+        // Todos los controles dentro de uno, a cualquier profundidad.
+        public static IEnumerable<Control> Todos(Control c)
+        {
+            foreach (Control h in c.Controls)
+            {
+                yield return h;
+                foreach (Control n in Todos(h)) yield return n;
+            }
         }
 
         // Corre una ventana en un hilo STA con su bucle de mensajes; 'prueba' se ejecuta ya mostrada.
