@@ -374,8 +374,9 @@ namespace ElvaVex
             return r.Salida.Length > 0 ? r.Salida : T.L("codigo ", "code ") + r.Codigo;
         }
 
-        // Corre un programa escondido, con tiempo maximo; Salida es lo que escribio (salida y errores), recortado.
-        public static Resultado Correr(string exe, string args, int segundos)
+        // Corre un programa escondido, con tiempo maximo (y, si llega, "entrada" en su entrada: wg pubkey);
+        // Salida es lo que escribio (salida y errores), recortado.
+        public static Resultado Correr(string exe, string args, int segundos, string entrada = null)
         {
             var r = new Resultado();
             try
@@ -383,11 +384,12 @@ namespace ElvaVex
                 var psi = new ProcessStartInfo(exe, args)
                 {
                     UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden,
-                    RedirectStandardOutput = true, RedirectStandardError = true,
+                    RedirectStandardInput = entrada != null, RedirectStandardOutput = true, RedirectStandardError = true,
                 };
                 using (Process p = Process.Start(psi))
                 {
                     Task<string> salida = p.StandardOutput.ReadToEndAsync(), errores = p.StandardError.ReadToEndAsync();
+                    if (entrada != null) { p.StandardInput.Write(entrada); p.StandardInput.Close(); }
                     if (!p.WaitForExit(segundos * 1000))
                     {
                         try { p.Kill(); } catch { }

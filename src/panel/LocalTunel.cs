@@ -87,7 +87,7 @@ namespace ElvaVex
 
             decir(T.L("Creando las llaves del tunel...", "Creating the tunnel keys..."));
             string privada = LlaveDe(Correr(Tunel.Wg, "genkey", 15).Salida);
-            string publica = privada == null ? null : LlaveDe(CorrerConEntrada(Tunel.Wg, "pubkey", privada + "\n", 15).Salida);
+            string publica = privada == null ? null : LlaveDe(Correr(Tunel.Wg, "pubkey", 15, privada + "\n").Salida);
             if (publica == null)
                 return T.L("WireGuard no pudo crear las llaves del tunel (wg.exe genkey/pubkey). Reinstala WireGuard y vuelve a intentar.",
                     "WireGuard couldn't create the tunnel keys (wg.exe genkey/pubkey). Reinstall WireGuard and try again.");
@@ -209,37 +209,6 @@ namespace ElvaVex
                 try { if (s.Length == 44 && Convert.FromBase64String(s).Length == 32) return s; } catch { }
             }
             return null;
-        }
-
-        // Como Correr, escribiendo 'entrada' en la entrada del programa (wg.exe pubkey lee de ahi la privada).
-        static Resultado CorrerConEntrada(string exe, string args, string entrada, int segundos)
-        {
-            var r = new Resultado();
-            try
-            {
-                var psi = new ProcessStartInfo(exe, args)
-                {
-                    UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden,
-                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                };
-                using (Process p = Process.Start(psi))
-                {
-                    Task<string> salida = p.StandardOutput.ReadToEndAsync(), errores = p.StandardError.ReadToEndAsync();
-                    p.StandardInput.Write(entrada);
-                    p.StandardInput.Close();
-                    if (!p.WaitForExit(segundos * 1000))
-                    {
-                        try { p.Kill(); } catch { }
-                        r.Codigo = -1;
-                    }
-                    else r.Codigo = p.ExitCode;
-                    Task.WaitAll(new Task[] { salida, errores }, 2000);
-                    r.Salida = ((salida.IsCompleted ? salida.Result : "") + (errores.IsCompleted ? errores.Result : "")).Trim();
-                    if (r.Codigo == -1 && r.Salida.Length == 0) r.Salida = T.L("No contesto a tiempo.", "Timed out.");
-                }
-            }
-            catch (Exception ex) { r.Codigo = -1; r.Salida = ex.Message; }
-            return r;
         }
 
         // wireguard.exe instala y quita servicios: necesita permiso de administrador. Si RMTCTRL
