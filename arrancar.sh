@@ -16,3 +16,5 @@ if [ -z "$DISPLAY" ]; then
   export DISPLAY=:77; echo "Sin pantalla: el programa corre en Xvfb $DISPLAY" >&2
 fi
 mono "$raiz/src/bin/Debug/net48/RMTCTRL.exe"
+# Salir de la cuenta y cambiar de idioma reinician el programa: los sustitutos siguen mientras corra.
+while pgrep -f "net48/RMTCTRL.exe" >/dev/null; do sleep 1; done

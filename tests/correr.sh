@@ -4,7 +4,7 @@ set -e
 raiz=$(cd "$(dirname "$0")/.." && pwd)
 dotnet build "$raiz/tests/RMTCTRL.Tests" -nologo -v q
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-eval "$("$raiz/stubs/sustitutos.sh" start)"
+eval "$(RMTCTRL_SEMILLA=1 "$raiz/stubs/sustitutos.sh" start)"
 Xvfb :78 -screen 0 1400x900x24 >/dev/null 2>&1 & xvfb=$!
 trap 'kill $xvfb; "$raiz/stubs/sustitutos.sh" stop' EXIT
 export DISPLAY=:78

@@ -3,7 +3,8 @@
 #
 # start: crea (si falta) un cluster de PostgreSQL en $RMTCTRL_PG_DATA (/tmp/rmtctrl-pg),
 #        lo arranca en 127.0.0.1:$RMTCTRL_PG_PORT (55432) como el usuario postgres,
-#        carga una base NUEVA con src/panel/esquema.sql + auth.sql + semilla.sql,
+#        si la base no existe (o con RMTCTRL_SEMILLA=1) la carga NUEVA con src/panel/esquema.sql
+#        + auth.sql + semilla.sql; si no, sigue con sus datos (y las sesiones abiertas),
 #        compila el suplente (una vez) y lo deja corriendo en 127.0.0.1:$RMTCTRL_PANEL_PORT (54321).
 # stop:  para el suplente y PostgreSQL.
 set -euo pipefail
@@ -74,9 +75,11 @@ arrancar() {
             -o "-h 127.0.0.1 -p $PG_PUERTO -c unix_socket_directories=''" start >/dev/null
     fi
 
-    # 2. Una base nueva con el esquema y la semilla
-    sql -d postgres -c "DROP DATABASE IF EXISTS $BASE WITH (FORCE)" -c "CREATE DATABASE $BASE"
-    sql -d "$BASE" -f "$RAIZ/src/panel/esquema.sql" -f "$AQUI/auth.sql" -f "$AQUI/semilla.sql" >/dev/null
+    # 2. Una base nueva con el esquema y la semilla (si falta o se pide)
+    if [ "${RMTCTRL_SEMILLA:-}" = 1 ] || [ -z "$(sql -d postgres -tAc "SELECT 1 FROM pg_database WHERE datname = '$BASE'")" ]; then
+        sql -d postgres -c "DROP DATABASE IF EXISTS $BASE WITH (FORCE)" -c "CREATE DATABASE $BASE"
+        sql -d "$BASE" -f "$RAIZ/src/panel/esquema.sql" -f "$AQUI/auth.sql" -f "$AQUI/semilla.sql" >/dev/null
+    fi
 
     # 3. El suplente: se compila una vez (o si cambio su codigo)
     dll="$AQUI/bin/Release/net10.0/PanelSuplente.dll"
