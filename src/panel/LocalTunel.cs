@@ -147,6 +147,7 @@ namespace ElvaVex
             }
 
             decir(T.L("Instalando el tunel (Windows te pedira permiso de administrador)...", "Installing the tunnel (Windows will ask for administrator permission)..."));
+            if (TunelArriba()) TunelDesconectar();   // WireGuard no reemplaza un tunel que corre
             string motivo = TunelConectarMotivo();
             if (motivo != null) return motivo;
             if (!EsperarTunel(true, 20))

@@ -53,7 +53,7 @@ namespace ElvaVex
         // WireGuard instalado: estan los dos.
         public static bool Listo { get { return WireGuard != null && Wg != null; } }
 
-        static string EnPath(string exe)
+        public static string EnPath(string exe)
         {
             foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
             {

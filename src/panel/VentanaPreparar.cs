@@ -87,7 +87,7 @@ namespace ElvaVex
             Poner(_redes, redes ?? T.L("Ninguna: no perteneces a una organizacion", "None: you don't belong to an organization"),
                 redes != null ? Tema.Texto : Tema.Advert);
 
-            string scrcpy = Probar(Local.CarpetaScrcpy), adb = Probar(Local.RutaAdb);
+            string scrcpy = Probar(Local.CarpetaScrcpy), adb = Probar(delegate { string r = Local.RutaAdb(); return System.IO.File.Exists(r) ? r : Tunel.EnPath(r); });
             Poner(_scrcpy, scrcpy ?? T.L("No encontrado", "Not found"), scrcpy != null ? Tema.Texto : Tema.Advert);
             Poner(_adb, adb ?? T.L("No encontrado", "Not found"), adb != null ? Tema.Texto : Tema.Advert);
 

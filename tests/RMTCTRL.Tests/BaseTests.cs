@@ -114,6 +114,10 @@ namespace ElvaVex
                 Assert.Contains(item.Caja.Titulo, textos);
                 Assert.Contains("ULTIMAS SESIONES", textos);
                 Assert.Contains("DIAGNOSTICO DEL AGENTE", textos);
+                // "Accesible ahora": el hilo de fondo contesta aunque la tarjeta aun no estuviera en pantalla
+                Func<bool> responde = () => Comun.Todos(Comun.Campo<Panel>(f, "_detalle")).Any(c => c.Text == "Si, responde por el tunel");
+                for (DateTime fin = DateTime.Now.AddSeconds(10); !responde() && DateTime.Now < fin; System.Threading.Thread.Sleep(20)) Application.DoEvents();
+                Assert.True(responde());
 
                 // F5 recarga: un codigo nuevo aparece en la lista
                 Api.InsertarUno("codigos_instalacion", new Dictionary<string, object> { { "cliente", "Prueba F5" } });

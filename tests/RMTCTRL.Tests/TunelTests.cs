@@ -99,6 +99,17 @@ namespace ElvaVex
         }
 
         [Fact]
+        public void PrepararOtraVezConElTunelArribaLoDejaArribaConLaConfNueva()
+        {
+            Assert.Null(Local.PrepararAcceso(null));
+            string primera = File.ReadAllText(Config.TunelConf);
+            Assert.Null(Local.PrepararAcceso(null));     // WireGuard no instala sobre un tunel que corre
+            Assert.True(Local.TunelArriba());
+            Assert.NotEqual(primera, File.ReadAllText(Config.TunelConf));
+            Assert.Contains("public key: " + Api.MiPeer()["wg_pub"], Local.Correr(Tunel.Wg, "show rmtctrl", 10).Salida);
+        }
+
+        [Fact]
         public void SinWireGuardDiceQueFalta()
         {
             Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator.ToString(),
@@ -189,6 +200,9 @@ namespace ElvaVex
                 Assert.StartsWith("Lista", texto("llave"));
             });
             Assert.True(Local.TunelArriba());
+
+            Config.Scrcpy = "";   // sin scrcpy no hay adb.exe
+            Comun.EnVentana(() => new VentanaPreparar(), f => Assert.Equal("No encontrado", f.Controls.Find("adb", true).Single().Text));
         }
     }
 }

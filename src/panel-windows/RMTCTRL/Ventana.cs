@@ -984,8 +984,8 @@ namespace ElvaVex
                     bool ok = Local.Alcanzable(ipPing, puertoPrueba);
                     try
                     {
-                        if (lblR.IsHandleCreated)
-                            lblR.BeginInvoke((Action)delegate
+                        if (IsHandleCreated)
+                            BeginInvoke((Action)delegate
                             {
                                 lblR.Text = ok ? T.L("Si, responde por el tunel", "Yes, responds through the tunnel")
                                                : T.L("No responde (tunel de la caja o el tuyo apagado)", "No response (box tunnel or yours is off)");
