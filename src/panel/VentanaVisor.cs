@@ -19,7 +19,6 @@ namespace ElvaVex
         readonly int _puerto;
         readonly PictureBox _pantalla;
         readonly Label _estado;
-        readonly Panel _barra;
         readonly BlockingCollection<string> _envios = new BlockingCollection<string>();   // rutas por mandar
         readonly ManualResetEvent _cerrado = new ManualResetEvent(false);
         readonly Thread _hiloCuadros, _hiloEnvios;
@@ -37,35 +36,21 @@ namespace ElvaVex
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(800, 494);
             MinimumSize = new Size(420, 260);
-            KeyPreview = true;          // el teclado es para el equipo, no para los botones
+            KeyPreview = true;          // el teclado es para el equipo
 
-            _barra = new Panel { Dock = DockStyle.Top, Height = 44, BackColor = Tema.Panel };
-            int x = 8;
-            foreach (var b in new[] { Tuple.Create(T.L("Atras", "Back"), "atras"), Tuple.Create(T.L("Inicio", "Home"), "inicio"),
-                                      Tuple.Create(T.L("Recientes", "Recents"), "recientes") })
-            {
-                var boton = Tema.Boton(b.Item1, false, 0);
-                boton.Height = 30; boton.Location = new Point(x, 7);
-                string k = b.Item2;
-                boton.Click += (s, e) => { Mandar("/tecla?k=" + k); ActiveControl = null; };
-                _barra.Controls.Add(boton);
-                x += boton.Width + 6;
-            }
             _estado = new Label
             {
                 Name = "estado", Text = T.L("Conectando con ", "Connecting to ") + ip + ":" + puerto + "...",
-                Location = new Point(x + 8, 0), Size = new Size(ClientSize.Width - x - 16, 44),
-                Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top,
+                Dock = DockStyle.Top, Height = 44, Padding = new Padding(8, 0, 8, 0),
                 TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true,
-                Font = Tema.Subtitulo, ForeColor = Tema.TextoTenue, BackColor = Color.Transparent,
+                Font = Tema.Subtitulo, ForeColor = Tema.TextoTenue, BackColor = Tema.Panel,
             };
-            _barra.Controls.Add(_estado);
 
             _pantalla = new PictureBox { Name = "pantalla", Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Tema.Fondo, Cursor = Cursors.Hand };
             _pantalla.MouseDown += RatonAbajo;
             _pantalla.MouseUp += RatonArriba;
             Controls.Add(_pantalla);
-            Controls.Add(_barra);
+            Controls.Add(_estado);
 
             _hiloCuadros = new Thread(Cuadros) { IsBackground = true, Name = "visor-cuadros" };
             _hiloEnvios = new Thread(Envios) { IsBackground = true, Name = "visor-envios" };
@@ -133,8 +118,8 @@ namespace ElvaVex
             {
                 // La ventana toma la forma de la pantalla del equipo, sin pasar del 80 % de la del PC.
                 Rectangle area = Screen.FromControl(this).WorkingArea;
-                double k = Math.Min(1.0, Math.Min(area.Width * 0.8 / bmp.Width, (area.Height * 0.8 - _barra.Height) / bmp.Height));
-                ClientSize = new Size(Math.Max((int)(bmp.Width * k), 420), (int)(bmp.Height * k) + _barra.Height);
+                double k = Math.Min(1.0, Math.Min(area.Width * 0.8 / bmp.Width, (area.Height * 0.8 - _estado.Height) / bmp.Height));
+                ClientSize = new Size(Math.Max((int)(bmp.Width * k), 420), (int)(bmp.Height * k) + _estado.Height);
             }
         }
 
