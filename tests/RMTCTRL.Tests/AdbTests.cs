@@ -129,7 +129,7 @@ namespace ElvaVex
             Assert.Contains("com.prueba.consola", Local.ListaPaquetes(Adb(), Ip));
             Local.Consola("Enviando a " + Ip, b + "push \"" + apk + "\" /sdcard/Download/");
             Assert.True(Esperar(() => Regex.Matches(Leer("consola.log"), "1 file pushed").Count == 2, 20));
-            Assert.Equal(Path.GetFileName(apk), Orden("shell ls /sdcard/Download").Salida);
+            Assert.Equal(File.ReadAllText(apk).Trim(), Orden("shell \"cat '/sdcard/Download/" + Path.GetFileName(apk) + "'\"").Salida);
         }
 
         [Fact]
