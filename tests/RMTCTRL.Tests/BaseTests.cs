@@ -153,7 +153,7 @@ namespace ElvaVex
             Config.Idioma = "es"; Config.TemaOscuro = false; Config.Scrcpy = ""; Config.Guardar();
         }
 
-        static Dictionary<string, object> Fila(params object[] kv)
+        internal static Dictionary<string, object> Fila(params object[] kv)
         {
             var d = new Dictionary<string, object>();
             for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];

@@ -57,12 +57,7 @@ namespace ElvaVex
         }
 
         static Exception Falla(Action a) { return Assert.ThrowsAny<Exception>(a); }
-        static Dictionary<string, object> D(params object[] kv)
-        {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-            return d;
-        }
+        static Dictionary<string, object> D(params object[] kv) { return BaseTests.Fila(kv); }
 
         [Fact]
         public void ListaCajasYCodigosPendientes()
