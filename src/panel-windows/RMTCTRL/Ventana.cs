@@ -723,7 +723,7 @@ namespace ElvaVex
                 };
                 top.Controls.Add(avisoC);
             }
-            else
+            else if (esApp)
             {
                 var avisoApp = new Label
                 {
@@ -1824,9 +1824,11 @@ namespace ElvaVex
         }
 
         // ---------------- Idioma y usuario ----------------
+        ContextMenuStrip _menu;   // el ultimo menu abierto: se libera al abrir el siguiente
         void MenuIdioma(Control ancla)
         {
-            var m = new ContextMenuStrip();
+            if (_menu != null) _menu.Dispose();
+            var m = _menu = new ContextMenuStrip();
             m.Items.Add("Espanol", null, (s, e) => CambiarIdioma("es"));
             m.Items.Add("English", null, (s, e) => CambiarIdioma("en"));
             m.Show(ancla, new Point(0, ancla.Height));
@@ -1843,7 +1845,8 @@ namespace ElvaVex
 
         void MenuUsuario(Control ancla)
         {
-            var m = new ContextMenuStrip();
+            if (_menu != null) _menu.Dispose();
+            var m = _menu = new ContextMenuStrip();
             var etiq = new ToolStripLabel("RMTCTRL Control Panel v3.36  \u00a9 Cyderix");
             etiq.Enabled = false;
             m.Items.Add(etiq);

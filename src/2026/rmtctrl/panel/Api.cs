@@ -146,8 +146,8 @@ namespace ElvaVex
             }
             catch (Exception ex)
             {
-                // Un error de red envuelto no prueba que la llave se rechazo: se espera.
-                // Lo demas es una respuesta del panel: la llave ya no sirve.
+                // Un error de red envuelto (o un error del panel, como un 500 o 503) no prueba que la llave se rechazo: se espera.
+                // Lo demas es el rechazo del panel: la llave ya no sirve.
                 if (ex.InnerException is WebException) return false;
                 _refresh = null; _token = null;
                 try { File.Delete(ArchivoSesion); } catch { }
@@ -208,7 +208,7 @@ namespace ElvaVex
                 r = Rest("POST", "/rest/v1/rmtctrl_config?on_conflict=clave",
                     new Dictionary<string, object> { { "clave", clave }, { "valor", valor } },
                     "resolution=merge-duplicates,return=representation");
-            } catch (Exception) { r = "[]"; }            // el panel lo rechaza: de eso se avisa abajo
+            } catch (Exception ex) { if (ex is WebException || ex.InnerException is WebException) throw; r = "[]"; }   // el panel lo rechaza: de eso se avisa abajo (sin red o con un error del panel, ese error)
             if ((r ?? "").Trim() == "[]")
                 throw new Exception(T.L("No tienes permiso para cambiar ", "You don't have permission to change ") + clave + T.L(" (solo el superadmin).", " (superadmin only)."));
         }
@@ -444,7 +444,7 @@ namespace ElvaVex
                     throw new Exception(T.L("Sin permiso para esto (o la sesion vencio). ", "No permission for this (or the session expired). ") + MensajeDe(detalle));
                 if (codigo == HttpStatusCode.NotFound)
                     throw new Exception("404: " + MensajeDe(detalle));
-                throw new Exception(T.L("El panel contesto ", "The panel replied ") + (int)codigo + ": " + MensajeDe(detalle));
+                throw new Exception(T.L("El panel contesto ", "The panel replied ") + (int)codigo + ": " + MensajeDe(detalle), wex);
             }
         }
 

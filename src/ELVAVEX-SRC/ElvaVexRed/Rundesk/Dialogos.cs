@@ -45,8 +45,8 @@ namespace ElvaVex
                 {
                     e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                     using (SolidBrush b = new SolidBrush(Color.FromArgb(40, col))) e.Graphics.FillEllipse(b, 0, 0, 28, 28);
-                    using (SolidBrush b = new SolidBrush(col))
-                        TextRenderer.DrawText(e.Graphics, icono == MessageBoxIcon.Question ? "?" : icono == MessageBoxIcon.Error ? "!" : "i", new Font("Segoe UI", 12f, FontStyle.Bold), new Rectangle(0, 0, 28, 28), col, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    using (SolidBrush b = new SolidBrush(col)) using (Font fi = new Font("Segoe UI", 12f, FontStyle.Bold))
+                        TextRenderer.DrawText(e.Graphics, icono == MessageBoxIcon.Question ? "?" : icono == MessageBoxIcon.Error ? "!" : "i", fi, new Rectangle(0, 0, 28, 28), col, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 };
 
                 FlowLayoutPanel fp = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, Location = new Point(m, yB), Size = new Size(ancho - m * 2, 40), WrapContents = false };
