@@ -91,7 +91,7 @@ namespace ElvaVex
             // El texto respeta su alineacion: a la izquierda (con la sangria del
             // Padding) o centrado.
             TextFormatFlags tf = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter;
-            var area2 = new Rectangle(Padding.Left, 0, Width - Padding.Left - Padding.Right, Height);
+            var areaTexto = new Rectangle(Padding.Left, 0, Width - Padding.Left - Padding.Right, Height);
             if (TextAlign == ContentAlignment.MiddleLeft) tf |= TextFormatFlags.Left;
             else tf |= TextFormatFlags.HorizontalCenter;
             if (!string.IsNullOrEmpty(Icono))
@@ -99,15 +99,15 @@ namespace ElvaVex
                 var fi = new Font("Segoe UI Symbol", Font.Size + 1);
                 Size si = TextRenderer.MeasureText(Icono, fi);
                 int x = TextAlign == ContentAlignment.MiddleLeft
-                    ? area2.X
+                    ? areaTexto.X
                     : (Width - (si.Width + 4 + TextRenderer.MeasureText(Text, Font).Width)) / 2;
                 TextRenderer.DrawText(g, Icono, fi, new Rectangle(x, 0, si.Width, Height),
                     Primario ? texto : Tema.TextoTenue, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
-                area2 = new Rectangle(x + si.Width + 4, 0, Width - (x + si.Width + 4) - Padding.Right, Height);
+                areaTexto = new Rectangle(x + si.Width + 4, 0, Width - (x + si.Width + 4) - Padding.Right, Height);
                 tf &= ~TextFormatFlags.HorizontalCenter;
                 fi.Dispose();
             }
-            TextRenderer.DrawText(g, Text, Font, area2, texto, tf);
+            TextRenderer.DrawText(g, Text, Font, areaTexto, texto, tf);
         }
 
         private static Color Mezcla(Color a, Color b, float t)

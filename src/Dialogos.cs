@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using ElvaVex;
 
 namespace ElvaVex
 {
@@ -45,12 +44,11 @@ namespace ElvaVex
                 {
                     e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                     using (SolidBrush b = new SolidBrush(Color.FromArgb(40, col))) e.Graphics.FillEllipse(b, 0, 0, 28, 28);
-                    using (SolidBrush b = new SolidBrush(col)) using (Font fi = new Font("Segoe UI", 12f, FontStyle.Bold))
+                    using (Font fi = new Font("Segoe UI", 12f, FontStyle.Bold))
                         TextRenderer.DrawText(e.Graphics, icono == MessageBoxIcon.Question ? "?" : icono == MessageBoxIcon.Error ? "!" : "i", fi, new Rectangle(0, 0, 28, 28), col, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 };
 
                 FlowLayoutPanel fp = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, Location = new Point(m, yB), Size = new Size(ancho - m * 2, 40), WrapContents = false };
-                DialogResult r = DialogResult.OK;
                 if (botones == MessageBoxButtons.YesNo)
                 {
                     Button bo = new Button { Text = T.L("Si", "Yes"), Size = new Size(104, 36), DialogResult = DialogResult.Yes };
@@ -75,9 +73,8 @@ namespace ElvaVex
                 };
                 Tema.Redondear(f, 14);
                 f.ShowDialog(d);
-                r = f.DialogResult;
                 if (chk != null) UltimoCheck = chk.Checked;
-                return r;
+                return f.DialogResult;
             }
         }
 
@@ -100,7 +97,7 @@ namespace ElvaVex
                 bNo.Location = new Point(206, tb.Bottom + 14);
                 Tema.EstiloBoton(bNo, false);
                 f.Controls.AddRange(new Control[] { la, tb, bOk, bNo });
-                f.AcceptButton = multilinea ? null : (IButtonControl)bOk; f.CancelButton = bNo;
+                f.AcceptButton = multilinea ? null : bOk; f.CancelButton = bNo;
                 if (f.ShowDialog(dueno) == DialogResult.OK && tb.Text.Trim().Length > 0) return tb.Text.Trim();
                 return null;
             }

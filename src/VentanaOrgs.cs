@@ -119,7 +119,7 @@ namespace ElvaVex
                         ? correo + T.L(" ya es su admin: que abra el panel web con ese correo, pulse \"Crear cuenta\" y confirme su correo. Despues ya puede entrar tambien a este programa.",
                                        " is now its admin: have them open the web panel with that email, press \"Create account\" and confirm their email. After that they can sign in to this program too.")
                         : T.L("Agregale un admin con \"Equipo de la empresa...\".", "Add an admin with \"Company team...\".")),
-                    "RMTCTRL", MessageBoxButtons.OK, MessageBoxIcon.Asterisk, null);
+                    "RMTCTRL", MessageBoxButtons.OK, MessageBoxIcon.Information, null);
             }
             catch (Exception e) { Cursor = Cursors.Default; _err.Text = e.Message; }
         }
