@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -45,7 +44,6 @@ namespace ElvaVex
         string _filtroOrg = "";                         // "" todas, "sin" sin org, o id de organizacion
         static readonly Font FuenteConectar = new Font("Segoe UI Semibold", 11.5f);
 
-        bool _contexto;                                  // el usuario es dueno, admin o superadmin
         bool _umbralLeido;
         bool _preparando;
 
@@ -314,7 +312,7 @@ namespace ElvaVex
             Cursor = Cursors.WaitCursor;
             try
             {
-                _contexto = Api.CargarContexto();       // contexto ANTES de las consultas
+                Api.CargarContexto();                   // contexto ANTES de las consultas
                 var rows = Api.Lista("/rest/v1/cajas?select=*&order=cliente");
                 _cajas.Clear();
                 foreach (var r in rows) _cajas.Add(Caja.De(r));
@@ -427,8 +425,7 @@ namespace ElvaVex
                 b.Height = 28; b.Radio = 14; b.Font = Tema.Subtitulo;
                 b.Width = TextRenderer.MeasureText(b.Text, Tema.Subtitulo).Width + 22;
                 b.Location = new Point(innerX, 9);
-                var c = cx;
-                b.Click += (s, e) => Elegir(c);
+                b.Click += (s, e) => Elegir(cx);
                 _aviso.Controls.Add(b);
                 innerX += b.Width + 6;
             }
@@ -599,7 +596,7 @@ namespace ElvaVex
             Config.UltimaCaja = c.Id;
             Config.Guardar();
             foreach (Control child in _lista.Controls)
-                if (child is CajaItem) { ((CajaItem)child).Seleccionado = ((CajaItem)child).Caja.Id == c.Id; child.Invalidate(); }
+                if (child is CajaItem item) { item.Seleccionado = item.Caja.Id == c.Id; item.Invalidate(); }
             MostrarDetalle(c);
         }
 
@@ -620,10 +617,10 @@ namespace ElvaVex
                         gx.Clear(Tema.Fondo);
                         gx.SmoothingMode = SmoothingMode.AntiAlias;
                         using (var b = new SolidBrush(Color.FromArgb(27, 94, 59))) gx.FillEllipse(b, 0, 0, 71, 71);
-                        float r = 9.432f, o = 9f, cxx = 36f;
+                        float r = 9.432f, o = 9f, centro = 36f;
                         using (var b = new SolidBrush(Color.White))
                         {
-                            PointF[] hojas = { new PointF(cxx - o, cxx - o), new PointF(cxx + o, cxx - o), new PointF(cxx - o, cxx + o), new PointF(cxx + o, cxx + o) };
+                            PointF[] hojas = { new PointF(centro - o, centro - o), new PointF(centro + o, centro - o), new PointF(centro - o, centro + o), new PointF(centro + o, centro + o) };
                             foreach (var h in hojas) gx.FillEllipse(b, h.X - r, h.Y - r, 2 * r, 2 * r);
                         }
                     }
@@ -978,7 +975,7 @@ namespace ElvaVex
                 card.Controls.Add(lblR);
                 ys += 26;
                 var ipPing = c.IpTunel;
-                int puertoPrueba = c.Via == "app" ? 8787 : 5555;
+                int puertoPrueba = c.Via == "app" ? 8787 : Local.PuertoAdb;
                 var hiloR = new Thread(delegate()
                 {
                     bool ok = Local.Alcanzable(ipPing, puertoPrueba);
@@ -1133,16 +1130,15 @@ namespace ElvaVex
                     DateTime f;
                     string fs = r.ContainsKey("fecha") && DateTime.TryParse(Convert.ToString(r["fecha"]), out f)
                         ? Caja.HaceCuanto(f.ToLocalTime()) + "  ·  " + f.ToLocalTime().ToString("dd MMM HH:mm") : "";
-                    int ysT = ys;
 
                     // linea de tiempo: punto + hilo que conecta con el siguiente
-                    var tl = ++i == n;
-                    var lin = new Panel { Location = new Point(20, ysT), Size = new Size(16, 46), BackColor = Color.Transparent };
+                    var ultima = ++i == n;
+                    var lin = new Panel { Location = new Point(20, ys), Size = new Size(16, 46), BackColor = Color.Transparent };
                     lin.Paint += (ss, e) =>
                     {
                         var g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
                         using (var b = new SolidBrush(Tema.Acento)) g.FillEllipse(b, 3, 5, 9, 9);
-                        if (!tl) using (var p = new Pen(Tema.Borde, 2f)) g.DrawLine(p, 7.5f, 16, 7.5f, 46);
+                        if (!ultima) using (var p = new Pen(Tema.Borde, 2f)) g.DrawLine(p, 7.5f, 16, 7.5f, 46);
                     };
                     card.Controls.Add(lin);
                     card.Controls.Add(new Label
@@ -1169,8 +1165,7 @@ namespace ElvaVex
 
         bool Preparar(Caja c)
         {
-            System.Net.IPAddress ipValida;
-            if (!System.Net.IPAddress.TryParse(c.IpTunel ?? "", out ipValida))
+            if (!System.Net.IPAddress.TryParse(c.IpTunel ?? "", out _))
             {
                 Dialogos.Aviso(this, T.L("La IP de tunel de esta caja no es valida.", "This box's tunnel IP is not valid."),
                     "RMTCTRL", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -1309,7 +1304,7 @@ namespace ElvaVex
 
             Cursor = Cursors.WaitCursor;
             string err = Local.AutorizarApp(Local.RutaAdb(), c.IpTunel,
-                string.IsNullOrEmpty(c.Paquete) ? "com.cyderix.rmtctrl" : c.Paquete);
+                string.IsNullOrEmpty(c.Paquete) ? Caja.PaqueteNuevo : c.Paquete);
             Cursor = Cursors.Default;
             Dialogos.Aviso(this, err == null
                 ? T.L("Listo. La app ya puede mantener su permiso sola; en un minuto debe aparecer como activado.\n\nCon el agente 1.4.6 o mas nuevo, este equipo tambien queda listo para «Abrir ADB» y «Cerrar ADB» desde aqui. Cuando termines, cierra ADB: con el abierto, cualquiera en la red del local puede conectarse al equipo.",
@@ -1395,10 +1390,10 @@ namespace ElvaVex
             else
             {
                 Cursor = Cursors.WaitCursor;
-                string pf = Local.TunelConectarMotivo();
+                string motivo = Local.TunelConectarMotivo();
                 Cursor = Cursors.Default;
-                if (pf != null)
-                    Dialogos.Aviso(this, pf, "RMTCTRL", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (motivo != null)
+                    Dialogos.Aviso(this, motivo, "RMTCTRL", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 Thread.Sleep(800);
                 Cargar();
             }
@@ -1411,10 +1406,10 @@ namespace ElvaVex
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 if (!Preparar(c)) return;
-                string base_ = "\"" + Local.RutaAdb() + "\" -s " + c.IpTunel + ":5555 ";
-                string cmd = base_ + "push \"" + dlg.FileName + "\" /data/local/tmp/rmtctrl-instalar.apk && " + base_
+                string adbCaja = "\"" + Local.RutaAdb() + "\" -s " + c.IpTunel + ":5555 ";
+                string cmd = adbCaja + "push \"" + dlg.FileName + "\" /data/local/tmp/rmtctrl-instalar.apk && " + adbCaja
                     + "shell \"nohup sh -c 'pm install -r /data/local/tmp/rmtctrl-instalar.apk > /data/local/tmp/rmtctrl-instalar.log 2>&1; rm -f /data/local/tmp/rmtctrl-instalar.apk' >/dev/null 2>&1 &\" && echo. && echo " + T.L("Copiado. El equipo lo esta instalando; resultado en unos segundos...", "Copied. The device is installing it; result in a few seconds...")
-                    + " && timeout /t 15 /nobreak >nul & " + base_ + "shell cat /data/local/tmp/rmtctrl-instalar.log & echo. & echo " + T.L("Si arriba no dice Success: cuando se instala el propio RMTCTRL el tunel se corta un momento. Espera un minuto, pulsa Actualizar y revisa la version.", "If it does not say Success above: installing RMTCTRL itself drops the tunnel for a moment. Wait a minute, press Refresh and check the version.");
+                    + " && timeout /t 15 /nobreak >nul & " + adbCaja + "shell cat /data/local/tmp/rmtctrl-instalar.log & echo. & echo " + T.L("Si arriba no dice Success: cuando se instala el propio RMTCTRL el tunel se corta un momento. Espera un minuto, pulsa Actualizar y revisa la version.", "If it does not say Success above: installing RMTCTRL itself drops the tunnel for a moment. Wait a minute, press Refresh and check the version.");
                 Local.Consola(T.L("Instalando en ", "Installing on ") + c.IpTunel, cmd);
             }
         }
@@ -1508,7 +1503,7 @@ namespace ElvaVex
         static Dictionary<string, object> ParaApi(Dictionary<string, string> d)
         {
             var o = new Dictionary<string, object>();
-            foreach (var kv in d) o[kv.Key] = string.IsNullOrEmpty(kv.Value) ? (object)null : kv.Value;
+            foreach (var kv in d) o[kv.Key] = string.IsNullOrEmpty(kv.Value) ? null : kv.Value;
             return o;
         }
 
@@ -1573,7 +1568,7 @@ namespace ElvaVex
             catch (Exception ex) { Dialogos.Aviso(this, T.L("No se pudo eliminar: ", "Could not delete: ") + ex.Message, "RMTCTRL", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
 
-        // ---------------- Nuevas herramientas (via adb) ----------------
+        // ---------------- Mas herramientas (via adb) ----------------
         void VerApps(Caja c)
         {
             if (!Preparar(c)) return;
@@ -1685,8 +1680,8 @@ namespace ElvaVex
                     f.Cursor = Cursors.Default;
                     // La primera linea de la salida es la zona que quedo puesta y la ultima la hora.
                     var lns = q.Salida.Trim().Split(new[] { '\n' });
-                    bool ok2 = lns.Length > 0 && lns[0].Trim() == zona;
-                    if (ok2)
+                    bool puesta = lns.Length > 0 && lns[0].Trim() == zona;
+                    if (puesta)
                     {
                         hora.Text = T.L("Hora de la caja ahora: ", "Box time now: ") + lns[lns.Length - 1].Trim();
                         lblZ.Text = T.L("Zona horaria (actual: ", "Time zone (current: ") + zona + ")";
@@ -1856,13 +1851,12 @@ namespace ElvaVex
             m.Items.Add(new ToolStripSeparator());
             m.Items.Add(T.L("Preparar esta PC", "Set up this PC"), null, (s, e) => new VentanaPreparar().ShowDialog(this));
             if (Api.ConOrgs && Api.Superadmin)
-                m.Items.Add(T.L("Organizaciones...", "Organizations..."), null, (s, e) => { using (var f = new VentanaOrgs(_cajas)) f.ShowDialog(this); _contexto = Api.CargarContexto(); PintarChips(); PintarLista(); });
+                m.Items.Add(T.L("Organizaciones...", "Organizations..."), null, (s, e) => { using (var f = new VentanaOrgs(_cajas)) f.ShowDialog(this); Api.CargarContexto(); PintarChips(); PintarLista(); });
             else if (Api.ConOrgs)
                 foreach (var o in Api.Orgs.FindAll(x => x.Rol == "admin"))
                 {
-                    var org = o;
-                    m.Items.Add(T.L("Mi equipo", "My team") + (Api.Orgs.Count > 1 ? " · " + org.Nombre : "") + "...", null,
-                        (s, e) => { using (var f = new VentanaEquipo(org.Id, org.Nombre)) f.ShowDialog(this); });
+                    m.Items.Add(T.L("Mi equipo", "My team") + (Api.Orgs.Count > 1 ? " · " + o.Nombre : "") + "...", null,
+                        (s, e) => { using (var f = new VentanaEquipo(o.Id, o.Nombre)) f.ShowDialog(this); });
                 }
             m.Items.Add(T.L("Publicar actualizacion del agente", "Publish agent update"), null, (s, e) => PublicarAgente());
             m.Items.Add(Config.TemaOscuro ? T.L("Tema claro", "Light theme") : T.L("Tema oscuro", "Dark theme"), null, (s, e) =>
