@@ -65,8 +65,7 @@ namespace ElvaVex
 
         public static void OlvidarAdb(string ip)
         {
-            Lazy<bool> l;
-            if (!string.IsNullOrEmpty(ip)) _adb.TryRemove(ip, out l);
+            if (!string.IsNullOrEmpty(ip)) _adb.TryRemove(ip, out _);
         }
 
         // Pide una ruta al agente. ok: contesto 200, y se devuelve su texto; si no, el motivo para mostrar.

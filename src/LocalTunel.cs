@@ -6,7 +6,6 @@ using System.IO;
 using System.Net;
 using System.Security.Principal;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace ElvaVex
 {
@@ -114,8 +113,7 @@ namespace ElvaVex
             {
                 return T.L("No se pudo leer el servidor del tunel del panel: ", "Couldn't read the tunnel server from the panel: ") + ex.Message;
             }
-            IPAddress dir;
-            if (!IPAddress.TryParse(ip ?? "", out dir))
+            if (!IPAddress.TryParse(ip ?? "", out _))
                 return T.L("El panel no le dio una IP de tunel a esta PC. Avisale a tu admin.",
                     "The panel didn't give this PC a tunnel IP. Tell your admin.");
             if (LlaveDe(servidor) == null || string.IsNullOrEmpty(endpoint))
